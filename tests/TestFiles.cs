@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using Vector.CANalyzer.Panels.Common;
+using Xunit;
 
 namespace Vector.CANalyzer.Panels.Runtime.Tests
 {
@@ -8,6 +11,25 @@ namespace Vector.CANalyzer.Panels.Runtime.Tests
     /// </summary>
     internal static class TestFiles
     {
+        /// <summary>
+        /// A panel name of its own, so that the panels of one test are not changed by another.
+        /// </summary>
+        public static string NewPanelName()
+        {
+            return "Panel" + Guid.NewGuid().ToString("N");
+        }
+
+        /// <summary>
+        /// Loads a panel file with these controls through PanelFactory, as the host does.
+        /// </summary>
+        public static RuntimePanel LoadPanel(string panelName, string controls)
+        {
+            IList<GeneralError> errors;
+            IPanel panel = PanelFactory.LoadPanel(WritePanel("<Panel PanelName='" + panelName + "'>" + controls + "</Panel>"), out errors);
+            Assert.Empty(errors);
+            return (RuntimePanel)panel;
+        }
+
         public static string NewFolder()
         {
             string folder = Path.Combine(Path.GetTempPath(), "PanelTests", Guid.NewGuid().ToString("N"));
