@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Stubs;
 using Vector.CANalyzer.Panels.Common;
 using Xunit;
 
@@ -11,6 +12,11 @@ namespace Vector.CANalyzer.Panels.Runtime.Tests
     /// </summary>
     internal static class TestFiles
     {
+        /// <summary>
+        /// The host of all tests, as the measurement application is one for all panels.
+        /// </summary>
+        public static readonly MeasurementApplication Host = new MeasurementApplication();
+
         /// <summary>
         /// A panel name of its own, so that the panels of one test are not changed by another.
         /// </summary>

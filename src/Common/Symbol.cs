@@ -1,3 +1,6 @@
+using System;
+using System.Globalization;
+
 namespace Vector.CANalyzer.Panels.Common
 {
     public enum SymbolTypes
@@ -151,6 +154,38 @@ namespace Vector.CANalyzer.Panels.Common
         public SymbolCurrentValue SymbolCurrentValue
         {
             get { return m_SymbolCurrentValue; }
+        }
+
+        /// <summary>
+        /// The value as text by its data type, invariant; the items of an array split by spaces.
+        /// </summary>
+        public override string ToString()
+        {
+            switch (m_SymbolDataType)
+            {
+                case SymbolDataTypes.Integer:
+                case SymbolDataTypes.Enumerated:
+                    return m_SymbolCurrentValue.LongValue.ToString(CultureInfo.InvariantCulture);
+                case SymbolDataTypes.Double:
+                    return m_SymbolCurrentValue.DoubleValue.ToString(CultureInfo.InvariantCulture);
+                case SymbolDataTypes.String:
+                    return m_SymbolCurrentValue.StringValue;
+                case SymbolDataTypes.ByteArray:
+                    return JoinItems(m_SymbolCurrentValue.ByteArray);
+                case SymbolDataTypes.IntegerArray:
+                    return JoinItems(m_SymbolCurrentValue.LongArray);
+                case SymbolDataTypes.DoubleArray:
+                    return JoinItems(m_SymbolCurrentValue.DoubleArray);
+                default:
+                    return "";
+            }
+        }
+
+        private static string JoinItems<T>(T[] items) where T : IConvertible
+        {
+            if (items == null)
+                return "";
+            return string.Join(" ", Array.ConvertAll(items, item => item.ToString(CultureInfo.InvariantCulture)));
         }
     }
 
