@@ -117,7 +117,7 @@ namespace Vector.CANalyzer.Panels.Runtime
         private static Control CreateControl(XmlElement element, IList<GeneralError> errors)
         {
             Type type = typeof(PanelSerializer).Assembly.GetType(typeof(PanelSerializer).Namespace + "." + element.Name);
-            if (type == null || !typeof(Control).IsAssignableFrom(type) || !typeof(IPanelControl).IsAssignableFrom(type))
+            if (type == null || type.IsAbstract || !typeof(Control).IsAssignableFrom(type) || !typeof(IPanelControl).IsAssignableFrom(type))
             {
                 errors.Add(new PanelError(Severity.Warning, string.Format("Panel Serializer: Unknown control '{0}'!", element.Name)));
                 return null;

@@ -1,5 +1,4 @@
 using System;
-using System.Drawing;
 using System.Windows.Forms;
 using Vector.CANalyzer.Panels.Common;
 
@@ -9,11 +8,8 @@ namespace Vector.CANalyzer.Panels.Runtime
     /// Shows the CAPL output of its name: written texts and colours. "Clear" in its context menu clears
     /// the common CAPL output buffer and every view of that name.
     /// </summary>
-    public class CAPLOutputView : TextBox, IPanelControl, ICAPLOutputViewControl
+    public class CAPLOutputView : PanelTextBox, ICAPLOutputViewControl
     {
-        private bool m_IsVisibleByLoad = true;
-        private Color m_DefaultControlForeColor;
-        private Color m_DefaultControlBackColor;
         private int m_BufferSize = int.MaxValue;
         private CAPLOutputBufferDelegate m_DeleteText;
 
@@ -23,43 +19,6 @@ namespace Vector.CANalyzer.Panels.Runtime
             ReadOnly = true;
             ScrollBars = ScrollBars.Vertical;
             ContextMenu = new ContextMenu(new MenuItem[] { new MenuItem("Clear", ClearMenuItem_Click) });
-            m_DefaultControlForeColor = ForeColor;
-            m_DefaultControlBackColor = BackColor;
-        }
-
-        public string ControlName
-        {
-            get { return Name; }
-        }
-
-        public bool IsVisibleByLoad
-        {
-            get { return m_IsVisibleByLoad; }
-            set { m_IsVisibleByLoad = value; }
-        }
-
-        public Color ControlForeColor
-        {
-            get { return ForeColor; }
-            set { ForeColor = value; }
-        }
-
-        public Color ControlBackColor
-        {
-            get { return BackColor; }
-            set { BackColor = value; }
-        }
-
-        public Color DefaultControlForeColor
-        {
-            get { return m_DefaultControlForeColor; }
-            set { m_DefaultControlForeColor = value; }
-        }
-
-        public Color DefaultControlBackColor
-        {
-            get { return m_DefaultControlBackColor; }
-            set { m_DefaultControlBackColor = value; }
         }
 
         /// <summary>
@@ -92,8 +51,8 @@ namespace Vector.CANalyzer.Panels.Runtime
 
         public void SetDefaultColors()
         {
-            ForeColor = m_DefaultControlForeColor;
-            BackColor = m_DefaultControlBackColor;
+            ForeColor = DefaultControlForeColor;
+            BackColor = DefaultControlBackColor;
         }
 
         private void ClearMenuItem_Click(object sender, EventArgs e)

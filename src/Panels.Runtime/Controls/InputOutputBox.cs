@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
 using System.Globalization;
 using System.Windows.Forms;
 using Vector.CANalyzer.Panels.Common;
@@ -10,48 +9,10 @@ namespace Vector.CANalyzer.Panels.Runtime
     /// <summary>
     /// Shows the physical value of its symbol with the unit, and sends a value typed into it on Enter.
     /// </summary>
-    public class InputOutputBox : TextBox, IPanelControl, ISymbolControl, ISupportsDefaultProperties, IGenericPropertiesControl
+    public class InputOutputBox : PanelTextBox, ISymbolControl, IGenericPropertiesControl
     {
-        private bool m_IsVisibleByLoad = true;
-        private Color m_DefaultControlForeColor;
-        private Color m_DefaultControlBackColor;
         private SymbolBindings m_SymbolBindings = new SymbolBindings();
         private ToolTip m_ToolTip = new ToolTip();
-
-        public string ControlName
-        {
-            get { return Name; }
-        }
-
-        public bool IsVisibleByLoad
-        {
-            get { return m_IsVisibleByLoad; }
-            set { m_IsVisibleByLoad = value; }
-        }
-
-        public Color ControlForeColor
-        {
-            get { return ForeColor; }
-            set { ForeColor = value; }
-        }
-
-        public Color ControlBackColor
-        {
-            get { return BackColor; }
-            set { BackColor = value; }
-        }
-
-        public Color DefaultControlForeColor
-        {
-            get { return m_DefaultControlForeColor; }
-            set { m_DefaultControlForeColor = value; }
-        }
-
-        public Color DefaultControlBackColor
-        {
-            get { return m_DefaultControlBackColor; }
-            set { m_DefaultControlBackColor = value; }
-        }
 
         public IDictionary<string, SymbolConfiguration> SymbolConfigurations
         {
