@@ -39,7 +39,7 @@ namespace Example
 
             Form form = new Form();
             form.Text = panelFile;
-            form.ClientSize = panelControl.Size;
+            form.AutoSize = true;
             form.Controls.Add(panelControl);
 
             ApplicationEventsService events = ServiceContainer.Instance().ApplicationEventsService;

@@ -27,6 +27,7 @@ namespace Vector.CANalyzer.Panels.Runtime.Tests
             IPanel panel = PanelFactory.LoadPanel(file, out errors);
 
             Assert.Empty(errors);
+            Assert.IsType<RuntimePanel>(panel);
             Assert.Equal("Engine", ((IHostPanel)panel).PanelName);
             Assert.Equal(420, ((Control)panel).Width);
         }

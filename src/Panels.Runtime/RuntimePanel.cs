@@ -108,6 +108,7 @@ namespace Vector.CANalyzer.Panels.Runtime
 
         public ErrorPanel()
         {
+            AutoSize = true;
             ForeColor = Color.Red;
         }
 
