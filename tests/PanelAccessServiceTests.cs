@@ -12,16 +12,9 @@ namespace Vector.CANalyzer.Panels.Runtime.Tests
     {
         private readonly string m_PanelName = TestFiles.NewPanelName();
 
-        private static void Update(string panel, string control, Action<ControlUpdateInfo> set)
-        {
-            ControlUpdateInfo updateInfo = new ControlUpdateInfo();
-            set(updateInfo);
-            PanelAccessService.Instance().UpdateControlProperties(panel, control, updateInfo);
-        }
-
         private void Write(params PropertyUpdate[] updates)
         {
-            Update(m_PanelName, "Out", updateInfo =>
+            TestFiles.Update(m_PanelName, "Out", updateInfo =>
             {
                 foreach (PropertyUpdate update in updates)
                     updateInfo.UpdateHistory.Add(update);
@@ -41,7 +34,7 @@ namespace Vector.CANalyzer.Panels.Runtime.Tests
             CAPLOutputView first = (CAPLOutputView)panel.Controls[0];
             CAPLOutputView second = (CAPLOutputView)panel.Controls[1];
 
-            Update(m_PanelName, "Out", updateInfo => updateInfo.BackColor = Color.Yellow);
+            TestFiles.Update(m_PanelName, "Out", updateInfo => updateInfo.BackColor = Color.Yellow);
             Write(new PropertyUpdate("Hello\n"), new PropertyUpdate(PropertyMode.ForeColor, Color.Red), new PropertyUpdate("World"));
 
             Assert.Equal(new[] { "Hello", "World" }, first.Lines);
@@ -87,7 +80,7 @@ namespace Vector.CANalyzer.Panels.Runtime.Tests
         {
             ClockControl clock = (ClockControl)TestFiles.LoadPanel(m_PanelName, "<ClockControl Name='Clock' />").Controls[0];
 
-            Update(m_PanelName, "Clock", updateInfo => updateInfo.ClockTime = Constants.ClockControl.SecondsOfaDay + 3723);
+            TestFiles.Update(m_PanelName, "Clock", updateInfo => updateInfo.ClockTime = Constants.ClockControl.SecondsOfaDay + 3723);
 
             Assert.Equal("01:02:03", clock.Text);
         }
@@ -97,16 +90,16 @@ namespace Vector.CANalyzer.Panels.Runtime.Tests
         {
             ClockControl clock = (ClockControl)TestFiles.LoadPanel(m_PanelName, "<ClockControl Name='Clock' />").Controls[0];
 
-            Update(m_PanelName, "Clock", updateInfo => updateInfo.ClockState = ControlUpdateInfo.ClockStates.STOPWATCH_START);
+            TestFiles.Update(m_PanelName, "Clock", updateInfo => updateInfo.ClockState = ControlUpdateInfo.ClockStates.STOPWATCH_START);
             Assert.Equal("00:00:00", clock.Text);
             Thread.Sleep(1100);
-            Update(m_PanelName, "Clock", updateInfo => updateInfo.ClockState = ControlUpdateInfo.ClockStates.STOPWATCH_STOP);
+            TestFiles.Update(m_PanelName, "Clock", updateInfo => updateInfo.ClockState = ControlUpdateInfo.ClockStates.STOPWATCH_STOP);
             Assert.Equal("00:00:01", clock.Text);
 
             ClockControl later = (ClockControl)TestFiles.LoadPanel(m_PanelName, "<ClockControl Name='Clock' />").Controls[0];
             Assert.Equal("00:00:01", later.Text);
 
-            Update(m_PanelName, "Clock", updateInfo => updateInfo.ClockState = ControlUpdateInfo.ClockStates.STOPWATCH_RESET);
+            TestFiles.Update(m_PanelName, "Clock", updateInfo => updateInfo.ClockState = ControlUpdateInfo.ClockStates.STOPWATCH_RESET);
             Assert.Equal("00:00:00", clock.Text);
             Assert.Equal("00:00:00", later.Text);
         }
@@ -115,7 +108,7 @@ namespace Vector.CANalyzer.Panels.Runtime.Tests
         public void MeasurementStopHaltsTheStopwatchAndStartResetsTheClock()
         {
             ClockControl clock = (ClockControl)TestFiles.LoadPanel(m_PanelName, "<ClockControl Name='Clock' />").Controls[0];
-            Update(m_PanelName, "Clock", updateInfo => updateInfo.ClockState = ControlUpdateInfo.ClockStates.STOPWATCH_START);
+            TestFiles.Update(m_PanelName, "Clock", updateInfo => updateInfo.ClockState = ControlUpdateInfo.ClockStates.STOPWATCH_START);
             Thread.Sleep(1100);
 
             ServiceContainer.Instance().ApplicationEventsService.RaiseMeasurementStopped();
@@ -133,12 +126,12 @@ namespace Vector.CANalyzer.Panels.Runtime.Tests
             using (Bitmap bitmap = new Bitmap(3, 2))
                 bitmap.Save(image, ImageFormat.Png);
 
-            Update(m_PanelName, "Picture", updateInfo => updateInfo.ImageFile = image);
+            TestFiles.Update(m_PanelName, "Picture", updateInfo => updateInfo.ImageFile = image);
             Assert.Equal(new Size(3, 2), ((PictureBoxControl)panel.Controls[0]).Image.Size);
 
-            Update(m_PanelName, "Media", updateInfo => updateInfo.MediaFile = "intro.mp4");
+            TestFiles.Update(m_PanelName, "Media", updateInfo => updateInfo.MediaFile = "intro.mp4");
             Assert.Contains("intro.mp4", panel.Controls[1].Text);
-            Update(m_PanelName, "Media", updateInfo => updateInfo.MediaStream = new MediaStream { Address = "Camera1" });
+            TestFiles.Update(m_PanelName, "Media", updateInfo => updateInfo.MediaStream = new MediaStream { Address = "Camera1" });
             Assert.Contains("Camera1", panel.Controls[1].Text);
         }
 
@@ -148,13 +141,13 @@ namespace Vector.CANalyzer.Panels.Runtime.Tests
             RuntimePanel panel = TestFiles.LoadPanel(m_PanelName, "<ClockControl Name='A' /><ClockControl Name='B' Visible='False' />");
             RuntimePanel other = TestFiles.LoadPanel(TestFiles.NewPanelName(), "<ClockControl Name='A' />");
 
-            Update(m_PanelName, "a", updateInfo => updateInfo.ControlEnabled = false);
+            TestFiles.Update(m_PanelName, "a", updateInfo => updateInfo.ControlEnabled = false);
             Assert.Equal(new[] { false, true, true }, new[] { panel.Controls[0].Enabled, panel.Controls[1].Enabled, other.Controls[0].Enabled });
 
-            Update(m_PanelName, "", updateInfo => updateInfo.Visible = true);
+            TestFiles.Update(m_PanelName, "", updateInfo => updateInfo.Visible = true);
             Assert.True(panel.Controls[1].Visible);
 
-            Update("", "A", updateInfo => updateInfo.ControlEnabled = false);
+            TestFiles.Update("", "A", updateInfo => updateInfo.ControlEnabled = false);
             Assert.False(other.Controls[0].Enabled);
 
             RaiseMeasurementStarted();
@@ -179,7 +172,7 @@ namespace Vector.CANalyzer.Panels.Runtime.Tests
                 panel.Dispose();
             else
                 PanelAccessService.Instance().Reset();
-            Update(m_PanelName, "Clock", updateInfo => updateInfo.ClockTime = 3600);
+            TestFiles.Update(m_PanelName, "Clock", updateInfo => updateInfo.ClockTime = 3600);
 
             Assert.Equal("00:00:00", clock.Text);
         }

@@ -32,13 +32,6 @@ namespace Vector.CANalyzer.Panels.Runtime.Tests
                 .Invoke(box, new object[] { new KeyEventArgs(Keys.Enter) });
         }
 
-        private static void Update(string panel, string control, Action<ControlUpdateInfo> set)
-        {
-            ControlUpdateInfo updateInfo = new ControlUpdateInfo();
-            set(updateInfo);
-            PanelAccessService.Instance().UpdateControlProperties(panel, control, updateInfo);
-        }
-
         [Fact]
         public void ReceivedValueReachesEveryControlOfItsSymbolWithUnit()
         {
@@ -146,10 +139,10 @@ namespace Vector.CANalyzer.Panels.Runtime.Tests
             InputOutputBox box = (InputOutputBox)TestFiles.LoadPanel(m_PanelName,
                 Bound("InputOutputBox", "ForeColor='Blue' BackColor='Silver'", "Signal", m_Signal)).Controls[0];
 
-            Update(m_PanelName, "Signal:" + m_Signal, updateInfo => { updateInfo.ForeColor = Color.Red; updateInfo.BackColor = Color.Yellow; });
+            TestFiles.Update(m_PanelName, "Signal:" + m_Signal, updateInfo => { updateInfo.ForeColor = Color.Red; updateInfo.BackColor = Color.Yellow; });
             Assert.Equal(new[] { Color.Red, Color.Yellow }, new[] { box.ForeColor, box.BackColor });
 
-            Update(m_PanelName, "Signal:" + m_Signal, updateInfo => updateInfo.DefaultColors = true);
+            TestFiles.Update(m_PanelName, "Signal:" + m_Signal, updateInfo => updateInfo.DefaultColors = true);
             Assert.Equal(new[] { Color.Blue, Color.Silver }, new[] { box.ForeColor, box.BackColor });
         }
 
@@ -158,13 +151,13 @@ namespace Vector.CANalyzer.Panels.Runtime.Tests
         {
             RuntimePanel panel = TestFiles.LoadPanel(m_PanelName, "<InputOutputBox Name='Box' /><TrackBarControl Name='Bar' />");
 
-            Update(m_PanelName, "Box", updateInfo =>
+            TestFiles.Update(m_PanelName, "Box", updateInfo =>
             {
                 updateInfo.GenericProperties.Add(Tuple.Create("TextAlign", (object)"Right"));
                 updateInfo.GenericProperties.Add(Tuple.Create("Speed", (object)"3"));
             });
-            Update(m_PanelName, "Bar", updateInfo => updateInfo.MinMax = Tuple.Create(10.0, 20.0));
-            Update(m_PanelName, "Bar", updateInfo => updateInfo.InvalidProperty = "Bar.Colour");
+            TestFiles.Update(m_PanelName, "Bar", updateInfo => updateInfo.MinMax = Tuple.Create(10.0, 20.0));
+            TestFiles.Update(m_PanelName, "Bar", updateInfo => updateInfo.InvalidProperty = "Bar.Colour");
 
             Assert.Equal(HorizontalAlignment.Right, ((TextBox)panel.Controls[0]).TextAlign);
             Assert.Equal(new[] { 10, 20 }, new[] { ((TrackBar)panel.Controls[1]).Minimum, ((TrackBar)panel.Controls[1]).Maximum });

@@ -8,7 +8,7 @@ using Xunit;
 namespace Vector.CANalyzer.Panels.Runtime.Tests
 {
     /// <summary>
-    /// Writes the panel files of the tests into folders of their own.
+    /// The host of the tests, and their panel files, each in a folder of its own, loaded and changed as the host does.
     /// </summary>
     internal static class TestFiles
     {
@@ -34,6 +34,16 @@ namespace Vector.CANalyzer.Panels.Runtime.Tests
             IPanel panel = PanelFactory.LoadPanel(WritePanel("<Panel PanelName='" + panelName + "'>" + controls + "</Panel>"), out errors);
             Assert.Empty(errors);
             return (RuntimePanel)panel;
+        }
+
+        /// <summary>
+        /// Changes controls by panel and control name, as the host does.
+        /// </summary>
+        public static void Update(string panel, string control, Action<ControlUpdateInfo> set)
+        {
+            ControlUpdateInfo updateInfo = new ControlUpdateInfo();
+            set(updateInfo);
+            PanelAccessService.Instance().UpdateControlProperties(panel, control, updateInfo);
         }
 
         public static string NewFolder()
