@@ -79,14 +79,15 @@ namespace Vector.CANalyzer.Panels.Runtime.Tests
             string folder = TestFiles.NewFolder();
             string file = TestFiles.WritePanel(
                 "<Panel><Database File='../Databases/Engine.dbc' /><Database File='Body.dbc' />" +
-                "<ReferencedPanel File='Gauges.xvp' /><ReferencedPanel File='../Panels/Doors.xvp' /></Panel>", "Engine.xvp", folder);
+                "<ReferencedPanel File='Gauges.xvp' /><ReferencedPanel File='../Panels/Doors.xvp' />" +
+                "<ReferencedPanel File='" + Path.Combine(Path.GetTempPath(), "Seats.xvp") + "' /></Panel>", "Engine.xvp", folder);
 
             List<string> panels = new List<string>();
             List<string> databases = ReferencedFiles.GetReferencedFiles(file, ref panels);
 
             string parent = Path.GetDirectoryName(folder);
             Assert.Equal(new[] { Path.Combine(parent, "Databases", "Engine.dbc"), Path.Combine(folder, "Body.dbc") }, databases);
-            Assert.Equal(new[] { Path.Combine(folder, "Gauges.xvp"), Path.Combine(parent, "Panels", "Doors.xvp") }, panels);
+            Assert.Equal(new[] { Path.Combine(folder, "Gauges.xvp"), Path.Combine(parent, "Panels", "Doors.xvp"), Path.Combine(Path.GetTempPath(), "Seats.xvp") }, panels);
             Assert.Equal(panels, ReferencedFiles.GetReferencedPanelFiles(file));
         }
 

@@ -104,7 +104,7 @@ namespace Vector.CANalyzer.Panels.Runtime
       for (int i = 0; i < relativeFilenameSubDirs.Length; i++)
         relativeFilenameSubDirs[i] = relativeFilenameSubDirs[i].Trim();
 
-      if (relativeFilenameSubDirs.Length > 0 && relativeFilenameSubDirs[0].LastIndexOf(volSeperator) >= 0)
+      if (Path.IsPathRooted(relativeFilename) || (relativeFilenameSubDirs.Length > 0 && relativeFilenameSubDirs[0].LastIndexOf(volSeperator) >= 0))
         return relativeFilename;
 
       int subDirPath = baseDirs.Length - 1;
