@@ -69,10 +69,19 @@ namespace Vector.CANalyzer.Panels.Runtime.Tests
 
             // CAN.ini beside the tests gives 1 KB
             Assert.InRange(view.TextLength, 1000, 1024);
+            Assert.Equal(view.TextLength, view.SelectionStart);
             CAPLOutputView later = (CAPLOutputView)TestFiles.LoadPanel(m_PanelName, "<CAPLOutputView Name='Out' />").Controls[0];
             Assert.DoesNotContain("line 00", later.Text);
             Assert.Contains("line 29", later.Text);
             Assert.Equal(Color.Red, later.ForeColor);
+
+            // one write of 30 paragraphs: the oldest 10 go, so that 1000 characters stay
+            string paragraphs = "";
+            for (int i = 0; i < 30; i++)
+                paragraphs += string.Format("line {0:00}", i).PadRight(49) + "\n";
+            Write(new PropertyUpdate(PropertyMode.DeleteText, Color.Empty), new PropertyUpdate(paragraphs), new PropertyUpdate("end\n"));
+            later = (CAPLOutputView)TestFiles.LoadPanel(m_PanelName, "<CAPLOutputView Name='Out' />").Controls[0];
+            Assert.StartsWith("line 10", later.Text);
         }
 
         [Fact]

@@ -207,7 +207,7 @@ namespace Vector.CANalyzer.Panels.Runtime
                     List<int> mParagraphs = this.mBufferDescr[i].mParagraphs;
                     for (int j = 0; j < mParagraphs.Count; j++)
                     {
-                        newLength -= mParagraphs[j];
+                        newLength -= mParagraphs[j] - (j > 0 ? mParagraphs[j - 1] : 0);
                         if (newLength < PanelAccessService.cCAPLOutputBufferMaxSize)
                         {
                             this.mTextLength = newLength;

@@ -41,7 +41,11 @@ namespace Vector.CANalyzer.Panels.Runtime
         {
             AppendText(text.Replace("\n", Environment.NewLine));
             if (TextLength > m_BufferSize)
+            {
                 Text = Text.Substring(TextLength - m_BufferSize);
+                Select(TextLength, 0);
+                ScrollToCaret();
+            }
         }
 
         public void DeleteText()
