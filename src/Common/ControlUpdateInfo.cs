@@ -13,10 +13,7 @@ namespace Vector.CANalyzer.Panels.Common
         DeleteText,
         BackColor,
         ForeColor,
-        DefaultColors,
-        PropertyModeCAPLOutput = AddText,
-        PropertyModeBackColor = BackColor,
-        PropertyModeForeColor = ForeColor
+        DefaultColors
     }
 
     /// <summary>

@@ -12,9 +12,7 @@ namespace Vector.CANalyzer.Panels.Common
         BusPort,
         PSC,
         RemoteVar,
-        EnvironmentArray,
-        SystemVar = SystemVariable,
-        EnvironmentVar = EnvironmentVariable
+        EnvironmentArray
     }
 
     /// <summary>

@@ -215,8 +215,8 @@ namespace Vector.CANalyzer.Panels.Runtime
             if (symbol != null &&
                 (symbol.SymbolType == SymbolTypes.PSC ||
                 symbol.SymbolType == SymbolTypes.RemoteVar ||
-                symbol.SymbolType == SymbolTypes.EnvironmentVar ||
-                symbol.SymbolType == SymbolTypes.SystemVar ||
+                symbol.SymbolType == SymbolTypes.EnvironmentVariable ||
+                symbol.SymbolType == SymbolTypes.SystemVariable ||
                 symbol.SymbolType == SymbolTypes.EnvironmentArray))
             {
                 // Create a new PendingStateInformation
@@ -554,9 +554,9 @@ namespace Vector.CANalyzer.Panels.Runtime
                     doUpdate = true;
                     if ((symbol.SymbolType == SymbolTypes.PSC ||
                         symbol.SymbolType == SymbolTypes.RemoteVar ||
-                        symbol.SymbolType == SymbolTypes.EnvironmentVar ||
+                        symbol.SymbolType == SymbolTypes.EnvironmentVariable ||
                         symbol.SymbolType == SymbolTypes.EnvironmentArray ||
-                        symbol.SymbolType == SymbolTypes.SystemVar))
+                        symbol.SymbolType == SymbolTypes.SystemVariable))
                     {
                         PendingStateInformation info = null;
                         if (this.m_SymbolsToPendingStates.TryGetValue(symbol, out info) == false)
@@ -715,8 +715,8 @@ namespace Vector.CANalyzer.Panels.Runtime
 
             SymbolValueDatas symbolValueData = symbol.RawValue;
             if (symbol.SymbolType == SymbolTypes.RemoteVar ||
-                (symbol.SymbolType == SymbolTypes.EnvironmentVar && symbol.RawValue.SymbolDataType == SymbolDataTypes.Undefined) ||
-                (symbol.SymbolType == SymbolTypes.SystemVar && symbol.RawValue.SymbolDataType == SymbolDataTypes.Undefined))
+                (symbol.SymbolType == SymbolTypes.EnvironmentVariable && symbol.RawValue.SymbolDataType == SymbolDataTypes.Undefined) ||
+                (symbol.SymbolType == SymbolTypes.SystemVariable && symbol.RawValue.SymbolDataType == SymbolDataTypes.Undefined))
             {
                 symbolValueData = symbol.PhysValue;
             }
@@ -736,9 +736,9 @@ namespace Vector.CANalyzer.Panels.Runtime
 
                 if (symbol.SymbolType == SymbolTypes.PSC ||
                     symbol.SymbolType == SymbolTypes.RemoteVar ||
-                    symbol.SymbolType == SymbolTypes.EnvironmentVar ||
+                    symbol.SymbolType == SymbolTypes.EnvironmentVariable ||
                     symbol.SymbolType == SymbolTypes.EnvironmentArray ||
-                    symbol.SymbolType == SymbolTypes.SystemVar)
+                    symbol.SymbolType == SymbolTypes.SystemVariable)
                 {
                     if (m_MeasurementStarted)
                     {

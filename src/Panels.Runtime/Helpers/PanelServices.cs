@@ -1041,7 +1041,7 @@ namespace Vector.CANalyzer.Panels.Runtime
                     bool needBuffer = false;
                     foreach (PropertyUpdate update in outputHistory)
                     {
-                        if (update.Mode == PropertyMode.PropertyModeCAPLOutput)
+                        if (update.Mode == PropertyMode.AddText)
                         {
                             needBuffer = true;
                             break;
@@ -1057,11 +1057,11 @@ namespace Vector.CANalyzer.Panels.Runtime
 
                         if (m_IsBackColorSet)
                         {
-                            initialList.Add(new PropertyUpdate(PropertyMode.PropertyModeBackColor, m_BackColor));
+                            initialList.Add(new PropertyUpdate(PropertyMode.BackColor, m_BackColor));
                         }
                         if (m_IsForeColorSet)
                         {
-                            initialList.Add(new PropertyUpdate(PropertyMode.PropertyModeForeColor, m_ForeColor));
+                            initialList.Add(new PropertyUpdate(PropertyMode.ForeColor, m_ForeColor));
                         }
                         m_CAPLOutputBuffer.AddHistory(initialList);
 
