@@ -298,12 +298,12 @@ namespace Vector.CANalyzer.Panels.Runtime
                 return;
             }
 
-            List<ISymbolControl> panelsOfControls = null;
-            if (this.m_PanelToControlsMap.TryGetValue(panel, out panelsOfControls))
+            List<ISymbolControl> controlsOfPanel = null;
+            if (this.m_PanelToControlsMap.TryGetValue(panel, out controlsOfPanel))
             {
-                panelsOfControls.Remove(symbolControl);
+                controlsOfPanel.Remove(symbolControl);
 
-                if (panelsOfControls.Count == 0)
+                if (controlsOfPanel.Count == 0)
                 {
                     this.m_PanelToControlsMap.Remove(panel);
                 }
@@ -751,34 +751,34 @@ namespace Vector.CANalyzer.Panels.Runtime
                                 m_SymbolsToPendingStates.Add(symbol, info);
                             }
 
-                            Boolean valueChanged = true;
+                            Boolean equalsLastReceivedValue = true;
                             if (symbolValueData.SymbolDataType == SymbolDataTypes.String)
                             {
-                                valueChanged = symbolValueData.SymbolCurrentValue.StringValue == info.LastReceivedValue.LastReceivedStringValue;
+                                equalsLastReceivedValue = symbolValueData.SymbolCurrentValue.StringValue == info.LastReceivedValue.LastReceivedStringValue;
                             }
                             else if (symbolValueData.SymbolDataType == SymbolDataTypes.ByteArray)
                             {
-                                valueChanged = (ArrayCompare(symbolValueData.SymbolCurrentValue.ByteArray, info.LastReceivedValue.LastReceivedByteArrayValue) == 0);
+                                equalsLastReceivedValue = (ArrayCompare(symbolValueData.SymbolCurrentValue.ByteArray, info.LastReceivedValue.LastReceivedByteArrayValue) == 0);
                             }
                             else if (symbolValueData.SymbolDataType == SymbolDataTypes.Double)
                             {
-                                valueChanged = symbolValueData.SymbolCurrentValue.DoubleValue == info.LastReceivedValue.LastReceivedDoubleValue;
+                                equalsLastReceivedValue = symbolValueData.SymbolCurrentValue.DoubleValue == info.LastReceivedValue.LastReceivedDoubleValue;
                             }
                             else if (symbolValueData.SymbolDataType == SymbolDataTypes.Integer ||
                                      symbolValueData.SymbolDataType == SymbolDataTypes.Enumerated)
                             {
-                                valueChanged = symbolValueData.SymbolCurrentValue.LongValue == info.LastReceivedValue.LastReceivedLongValue;
+                                equalsLastReceivedValue = symbolValueData.SymbolCurrentValue.LongValue == info.LastReceivedValue.LastReceivedLongValue;
                             }
                             else if (symbolValueData.SymbolDataType == SymbolDataTypes.DoubleArray)
                             {
-                                valueChanged = (ArrayCompare(symbolValueData.SymbolCurrentValue.DoubleArray, info.LastReceivedValue.LastReceivedDoubleArrayValue) == 0);
+                                equalsLastReceivedValue = (ArrayCompare(symbolValueData.SymbolCurrentValue.DoubleArray, info.LastReceivedValue.LastReceivedDoubleArrayValue) == 0);
                             }
                             else if (symbolValueData.SymbolDataType == SymbolDataTypes.IntegerArray)
                             {
-                                valueChanged = (ArrayCompare(symbolValueData.SymbolCurrentValue.LongArray, info.LastReceivedValue.LastReceivedLongArrayValue) == 0);
+                                equalsLastReceivedValue = (ArrayCompare(symbolValueData.SymbolCurrentValue.LongArray, info.LastReceivedValue.LastReceivedLongArrayValue) == 0);
                             }
 
-                            if (valueChanged == false)
+                            if (equalsLastReceivedValue == false)
                             {
                                 info.ControlsToSetMark[symbolControl] = true;
                             }

@@ -204,27 +204,27 @@ namespace Vector.CANalyzer.Panels.Runtime
                 {
                     // keep at least some paragraphs of this buffer
                     newLength += this.mBufferDescr[i].mLength;
-                    List<int> mParagraphs = this.mBufferDescr[i].mParagraphs;
-                    for (int j = 0; j < mParagraphs.Count; j++)
+                    List<int> paragraphs = this.mBufferDescr[i].mParagraphs;
+                    for (int j = 0; j < paragraphs.Count; j++)
                     {
-                        newLength -= mParagraphs[j] - (j > 0 ? mParagraphs[j - 1] : 0);
+                        newLength -= paragraphs[j] - (j > 0 ? paragraphs[j - 1] : 0);
                         if (newLength < PanelAccessService.cCAPLOutputBufferMaxSize)
                         {
                             this.mTextLength = newLength;
-                            if (mParagraphs[j] == this.mBufferDescr[i].mLength)
+                            if (paragraphs[j] == this.mBufferDescr[i].mLength)
                             {
                                 // remove the complete buffer
                                 ClearBuffers(i + 1);
                                 return;
                             }
                             // update the mBuffer entry
-                            this.mBuffer[i] = new PropertyUpdate(this.mBuffer[i].Text.Substring(mParagraphs[j]));
-                            int removedStringLength = mParagraphs[j];
+                            this.mBuffer[i] = new PropertyUpdate(this.mBuffer[i].Text.Substring(paragraphs[j]));
+                            int removedStringLength = paragraphs[j];
                             // remove all paragraphs up to j
-                            mParagraphs.RemoveRange(0, j);
-                            for (int pIdx = 0; pIdx < mParagraphs.Count; pIdx++)
+                            paragraphs.RemoveRange(0, j);
+                            for (int pIdx = 0; pIdx < paragraphs.Count; pIdx++)
                             {
-                                mParagraphs[pIdx] -= removedStringLength;
+                                paragraphs[pIdx] -= removedStringLength;
                             }
                             // update the buffer size
                             this.mBufferDescr[i].mLength -= removedStringLength;

@@ -460,7 +460,7 @@ namespace Vector.CANalyzer.Panels.Runtime
 
                 Control winControl = control as Control;
                 if (winControl != null && Utility.CanControlBeEnabled(winControl))
-                    backcolorSupported = true;
+                    enableSupported = true;
 
                 SupportedDefaultProperties props = Utility.SupportedDefaultProperties(control as Control);
                 if (props != SupportedDefaultProperties.None)
@@ -470,7 +470,7 @@ namespace Vector.CANalyzer.Panels.Runtime
                     {
                         if ((props & SupportedDefaultProperties.BackColor) != 0)
                         {
-                            enableSupported = true;
+                            backcolorSupported = true;
                             controlBackColor = supports.ControlBackColor;
                         }
 
@@ -485,14 +485,14 @@ namespace Vector.CANalyzer.Panels.Runtime
                 ICAPLOutputViewControl capl = control as ICAPLOutputViewControl;
                 if (capl != null)
                 {
-                    ControlCapabilities retVal = new ControlCapabilities(backcolorSupported, forecolorSupported, enableSupported,
+                    ControlCapabilities retVal = new ControlCapabilities(enableSupported, forecolorSupported, backcolorSupported,
                         true, controlForeColor, controlBackColor, control.IsVisibleByLoad);
                     retVal.InitCtrlCAPLOutputBuffer(capl);
                     return retVal;
                 }
                 else
                 {
-                    return new ControlCapabilities(backcolorSupported, forecolorSupported, enableSupported,
+                    return new ControlCapabilities(enableSupported, forecolorSupported, backcolorSupported,
                         false, controlForeColor, controlBackColor, control.IsVisibleByLoad);
                 }
             }
