@@ -31,12 +31,11 @@ namespace Vector.CANalyzer.Panels.Runtime
         internal CAPLOutputBuffer(Dictionary<IPanelControl, ControlCapabilities> controls)
         {
             m_Controls = controls;
-            CAPLOutputBufferDelegate delCAPLOutputBuffer = null;
             foreach (ControlCapabilities caps in m_Controls.Values)
             {
                 if (caps.SupportsCAPLOutput)
                 {
-                    caps.m_CtrlCAPLOutputBuffer.Init(delCAPLOutputBuffer ?? (delCAPLOutputBuffer = delegate { DeleteText(); }), mBuffer);
+                    caps.m_CtrlCAPLOutputBuffer.Init(DeleteText, mBuffer);
                 }
             }
         }
@@ -48,10 +47,9 @@ namespace Vector.CANalyzer.Panels.Runtime
         /// </summary>
         internal void InitTextCtrlCapabilities(ControlCapabilities ctrlCap)
         {
-            CAPLOutputBufferDelegate delCAPLOutputBuffer = null;
             if (ctrlCap != null && ctrlCap.m_CtrlCAPLOutputBuffer != null)
             {
-                ctrlCap.m_CtrlCAPLOutputBuffer.Init(delCAPLOutputBuffer ?? (delCAPLOutputBuffer = delegate { DeleteText(); }), mBuffer);
+                ctrlCap.m_CtrlCAPLOutputBuffer.Init(DeleteText, mBuffer);
                 ctrlCap.m_CtrlCAPLOutputBuffer.SetToCurrentBuffer();
             }
         }

@@ -286,12 +286,10 @@ namespace Vector.CANalyzer.Panels.Runtime
                 ISymbolControl sControl = control as ISymbolControl;
                 if (sControl != null)
                 {
-                    SymbolConfiguration sConfig = null;
-                    sConfig = sControl.GetSymbolConfiguration("Symbol");
+                    SymbolConfiguration sConfig = sControl.GetSymbolConfiguration("Symbol");
                     if (sConfig != null)
                     {
-                        SymbolTypes sType = sConfig.SymbolType;
-                        switch (sType)
+                        switch (sConfig.SymbolType)
                         {
                             case SymbolTypes.Signal:
                                 return "Signal:" + sConfig.SymbolName;
@@ -1146,7 +1144,7 @@ namespace Vector.CANalyzer.Panels.Runtime
                 {
                     SetDefaultColors();
                 }
-                if (((List<Tuple<string, object>>)updateInfo.GenericProperties).Count > 0)
+                if (updateInfo.GenericProperties.Count > 0)
                 {
                     SetGenericProperties((List<Tuple<string, object>>)updateInfo.GenericProperties);
                 }
@@ -1195,7 +1193,7 @@ namespace Vector.CANalyzer.Panels.Runtime
             private bool m_IsClockTimeSet = false;
             private int m_ClockTime = 0;
             private bool m_IsClockStateSet = false;
-            private ControlUpdateInfo.ClockStates m_ClockState = 0;
+            private ControlUpdateInfo.ClockStates m_ClockState = ControlUpdateInfo.ClockStates.STOPWATCH_NONE;
             private DateTime m_ClockStartTime = new DateTime();
             private DateTime m_ClockStopTime = new DateTime();
             private TimeSpan m_ClockAddTime = new TimeSpan();
